@@ -116,7 +116,7 @@ public sealed class RecordingUploadQueue
             var next = files.Select(f => ReadRetry(f.FullName))
                 .MinBy(r => r.After);
             return new(files.Length, next!.Message, (int)Math.Clamp(
-                (next!.After - now()).TotalMilliseconds, 1000, 30000));
+                (next.After - now()).TotalMilliseconds, 1000, 30000));
         }
         var status = 0;
         var envelopeRead = false;
